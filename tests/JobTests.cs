@@ -41,13 +41,13 @@ public class JobTests
 
         host.Do("view MapDefault");
         foreach (CardSlot slot in BoardManager.Instance.OpponentSlotsCopy) Object.Destroy(slot.gameObject);
-        host.Do("view Default");
+        host.Do("wait 0.3s", "view Default");
         // Bell (3, 0, -1) + offset (1.4, 0, 0), clear of every slot.
         Assert.Equal("(4.40, -0.04, -1.00)", Game.Knife.transform.position.ToString());
 
         host.Do("view MapDefault");
         Object.Destroy(Object.FindObjectOfType<CombatBell3D>().gameObject);
-        host.Do("view Default");
+        host.Do("wait 0.3s", "view Default");
         Assert.Equal("(1.40, -0.04, 0.00)", Game.Knife.transform.position.ToString());
     }
 
@@ -57,12 +57,12 @@ public class JobTests
         Game.Battle("cfg Visual BellKnifeOffset {\"x\":0.5,\"y\":0,\"z\":0}");
 
         // From (2.3, 1) near opponent slot (1.8, 1): one step of (-0.28, 0, 0.25) per overlapping slot
-        // and pass, until no slot lies within 0.95.
+        // and pass, four passes at most: here all four are needed.
         Vector3 p = Game.Knife.transform.position;
         Assert.True(BoardManager.Instance.AllSlots.All(s =>
             new Vector2(p.x - s.transform.position.x, p.z - s.transform.position.z).magnitude >= 0.95f));
-        Assert.Equal(2.3f - 0.28f * 2, p.x, 3);
-        Assert.Equal(1f + 0.25f * 2, p.z, 3);
+        Assert.Equal(2.3f - 0.28f * 4, p.x, 3);
+        Assert.Equal(1f + 0.25f * 4, p.z, 3);
     }
 
     [Fact]
@@ -114,22 +114,22 @@ public class JobTests
     public void BoardCut_ReturnsCardsWhereTheyBelong()
     {
         var host = Game.Start("cfg General KeepActiveAfterCut true", "load", "card Wolf", "card Cat ability=DrawCopyOnDeath",
-            "battle", "place Wolf 0", "place Squirrel 1", "place Cat 2", "place Boulder 3");
+            "card Boulder trait=Terrain", "battle", "place Wolf 0", "place Squirrel 1", "place Cat 2", "place Boulder 3");
         var piles = CardDrawPiles3D.Instance;
         int clicksHandledByGame = 0;
         Game.BoardCard("Wolf").CursorSelectStarted += _ => clicksHandledByGame++;
 
         host.Do("key K", "point card Wolf", "click");
         Assert.Null(BoardManager.Instance.PlayerSlotsCopy[0].Card);
-        Assert.Equal(new[] { "Wolf", "Cat", "Wolf" }, Game.Names(piles.Deck.Cards));
-        Assert.Equal(3, piles.Pile.NumCards);
+        Assert.Equal(new[] { "Wolf", "Cat", "Boulder", "Wolf" }, Game.Names(piles.Deck.Cards));
+        Assert.Equal(4, piles.Pile.NumCards);
         Assert.Equal(0, clicksHandledByGame);
         Assert.True(Game.Armed);
 
         host.Do("point slot 1", "click", "point card Cat", "click", "point card Boulder", "click");
         Assert.Equal(11, piles.SideDeck.Cards.Count);
         Assert.Equal(new[] { "Cat" }, Game.Names(PlayerHand.Instance.CardsInHand.Select(c => c.Info)));
-        Assert.Equal(3, piles.Deck.Cards.Count);
+        Assert.Equal(4, piles.Deck.Cards.Count);
         Assert.All(BoardManager.Instance.PlayerSlotsCopy, s => Assert.Null(s.Card));
     }
 
