@@ -1703,7 +1703,7 @@ namespace DeckKnifeMod
                         // The fade factor stays 1 up to p=0.35 and reaches 0 at p=1. Green and
                         // blue are scaled further by 0.7 and 0.5, which pushes the card towards
                         // orange and brown as it darkens.
-                        float fade = 1f - Mathf.SmoothStep(0.35f, 1f, p);
+                        float fade = 1f - Mathf.SmoothStep(0f, 1f, (p - 0.35f) / 0.65f);
                         m.color = new Color(c.r * fade, c.g * fade * 0.7f, c.b * fade * 0.5f, c.a * fade);
                     }
                 }
