@@ -77,8 +77,7 @@ namespace BepInEx
         public class ConfigEntry<T>
         {
             public T Value { get; set; }
-            public string Description { get; }
-            internal ConfigEntry(T value, string description) { Value = value; Description = description; }
+            internal ConfigEntry(T value) { Value = value; }
         }
 
         /// <summary>
@@ -116,10 +115,10 @@ namespace BepInEx
             {
                 var values = Section(section);
                 _descriptions[section + "." + key] = description;
-                if (values.TryGetValue(key, out string text)) return new ConfigEntry<T>((T)Parse(typeof(T), text), description);
+                if (values.TryGetValue(key, out string text)) return new ConfigEntry<T>((T)Parse(typeof(T), text));
                 values[key] = Format(defaultValue);
                 Save();
-                return new ConfigEntry<T>(defaultValue, description);
+                return new ConfigEntry<T>(defaultValue);
             }
 
             private void Save()

@@ -218,8 +218,6 @@ namespace UnityEngine
         }
 
         public Transform Find(string childName) => Children.FirstOrDefault(c => c.gameObject.name == childName);
-        public int childCount => Children.Count;
-        public Transform GetChild(int index) => Children[index];
     }
 
     public class MonoBehaviour : Behaviour
