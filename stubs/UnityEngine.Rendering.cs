@@ -119,7 +119,6 @@ namespace UnityEngine
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => _values.TryGetValue("_MainTex", out object t) ? (Texture)t : null; set => _values["_MainTex"] = value; }
         public void SetFloat(string property, float value) => _values[property] = value;
-        public float GetFloat(string property) => _values.TryGetValue(property, out object v) ? (float)v : 0f;
         public void SetColor(string property, Color value) => _values[property] = value;
         public Color GetColor(string property) => _values.TryGetValue(property, out object v) ? (Color)v : default;
         public void EnableKeyword(string keyword) => Keywords.Add(keyword);
@@ -146,7 +145,6 @@ namespace UnityEngine
         }
 
         public void SetPixels32(Color32[] colors) => _pixels = (Color32[])colors.Clone();
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
         public void Apply(bool updateMipmaps) { }
     }
 
