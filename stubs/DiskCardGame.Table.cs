@@ -148,12 +148,13 @@ namespace DiskCardGame
     public class CardSpawner : Singleton<CardSpawner>
     {
         /// <summary>A card object for the info, with its animation controller on a child.</summary>
-        public static PlayableCard SpawnPlayableCard(CardInfo info)
+        public static PlayableCard SpawnPlayableCard(CardInfo info) => NewCard<PlayableCard>(info);
+
+        internal static T NewCard<T>(CardInfo info) where T : Card
         {
-            var card = new GameObject(info.name).AddComponent<PlayableCard>();
+            var card = new GameObject(info.name).AddComponent<T>();
             card.Info = info;
-            new GameObject("Anim").transform.SetParent(card.transform, false);
-            card.transform.Find("Anim").gameObject.AddComponent<CardAnimationController>();
+            new GameObject("Anim").AddComponent<CardAnimationController>().transform.SetParent(card.transform, false);
             return card;
         }
 
@@ -216,10 +217,7 @@ namespace DiskCardGame
             int perRow = (cards.Count + rows - 1) / rows;
             for (int i = 0; i < cards.Count; i++)
             {
-                var card = new GameObject(cards[i].name).AddComponent<SelectableCard>();
-                card.Info = cards[i];
-                new GameObject("Anim").transform.SetParent(card.transform, false);
-                card.transform.Find("Anim").gameObject.AddComponent<CardAnimationController>();
+                var card = CardSpawner.NewCard<SelectableCard>(cards[i]);
                 card.transform.SetParent(transform, false);
                 Vector4 state = GetCardPositionAndRotation(i, cards.Count, rows, perRow);
                 card.transform.localPosition = new Vector3(state.x, state.y, state.z);
