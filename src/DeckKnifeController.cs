@@ -1023,7 +1023,7 @@ namespace DeckKnifeMod
                         new object[] { i, cards.Count, rows, perRow });
                     Tween.LocalPosition(cards[i].transform,
                         new Vector3(state.x, state.y, state.z), 0.15f, 0f, Tween.EaseOut);
-                    cards[i].SetLocalPosition(Vector3.zero, 20f, false);
+                    cards[i].SetLocalPosition(new Vector3(state.x, state.y, state.z), 20f, false);
                     // The rotation is taken from w of the layout result.
                     cards[i].SetLocalRotation(state.w, 12f, false);
                 }
@@ -1720,8 +1720,9 @@ namespace DeckKnifeMod
                 yield return null;
             }
 
-            // Removes only the objects made here: the overlay, the texture and the light.
+            // Removes only the objects made here: the overlay, its material, the texture and the light.
             if (burnOverlay != null) UnityEngine.Object.Destroy(burnOverlay);
+            if (overlayMat != null) UnityEngine.Object.Destroy(overlayMat);
             if (noiseTex != null) UnityEngine.Object.Destroy(noiseTex);
             if (flameGlow != null) UnityEngine.Object.Destroy(flameGlow);
         }

@@ -136,33 +136,29 @@ namespace DiskCardGame
         protected internal override void OnCursorSelectStart() => base.OnCursorSelectStart();
     }
 
-    /// <summary>A card shown in a card array. The two Set methods move its Anim child towards a target.</summary>
+    /// <summary>A card shown in a card array. The two Set methods move the card towards a local target.</summary>
     public class SelectableCard : Card
     {
-        private Vector3 _animPosition;
-        private float _animRotation, _positionSpeed, _rotationSpeed;
+        private Vector3 _targetPosition;
+        private float _targetRotation, _rotation, _positionSpeed, _rotationSpeed;
 
         public void SetLocalPosition(Vector3 localPosition, float speed, bool immediate)
         {
-            _animPosition = localPosition;
+            _targetPosition = localPosition;
             _positionSpeed = immediate ? float.MaxValue : speed;
         }
 
         public void SetLocalRotation(float zRotation, float speed, bool immediate)
         {
-            _animRotation = zRotation;
+            _targetRotation = zRotation;
             _rotationSpeed = immediate ? float.MaxValue : speed;
         }
 
-        public float AnimRotation { get; private set; }
-
         private void Update()
         {
-            if (Anim == null) return;
-            Transform t = Anim.transform;
-            t.localPosition = Vector3.Lerp(t.localPosition, _animPosition, _positionSpeed * Time.deltaTime);
-            AnimRotation = Mathf.Lerp(AnimRotation, _animRotation, _rotationSpeed * Time.deltaTime);
-            t.localRotation = Quaternion.Euler(0f, 0f, AnimRotation);
+            transform.localPosition = Vector3.Lerp(transform.localPosition, _targetPosition, _positionSpeed * Time.deltaTime);
+            _rotation = Mathf.Lerp(_rotation, _targetRotation, _rotationSpeed * Time.deltaTime);
+            transform.localRotation = Quaternion.Euler(0f, 0f, _rotation);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

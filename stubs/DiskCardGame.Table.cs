@@ -221,6 +221,7 @@ namespace DiskCardGame
                 card.transform.SetParent(transform, false);
                 Vector4 state = GetCardPositionAndRotation(i, cards.Count, rows, perRow);
                 card.transform.localPosition = new Vector3(state.x, state.y, state.z);
+                card.SetLocalPosition(card.transform.localPosition, 0f, true);
                 card.SetLocalRotation(state.w, 0f, true);
                 displayedCards.Add(card);
             }
