@@ -172,9 +172,9 @@ public class Host
     }
 
     private static IEnumerable<T> UnityObjects<T>() =>
-        Resources().SelectMany(g => g.GetComponentsInChildren<T>());
+        TableRoots().SelectMany(g => g.GetComponentsInChildren<T>());
 
-    private static IEnumerable<GameObject> Resources() =>
+    private static IEnumerable<GameObject> TableRoots() =>
         new[] { "BoardManager", "PlayerHand", "DeckReviewSequencer" }.Select(GameObject.Find).Where(g => g != null);
 
     public static List<SelectableCard> ReviewCards() =>

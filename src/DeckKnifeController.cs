@@ -1152,12 +1152,12 @@ namespace DeckKnifeMod
 
             // Records whether the knife was already visible, used only to log the first placement
             // and not every refresh.
-            bool same = _knifeRoot.activeSelf;
+            bool wasShown = _knifeRoot.activeSelf;
             _knifeRoot.transform.position = pos;
             _knifeRoot.transform.rotation = Quaternion.Euler(0f, 25f, 0f);
             _knifeRoot.transform.localScale = Vector3.one * Plugin.KnifeScale.Value;
 
-            if (!same)
+            if (!wasShown)
             {
                 Plugin.Log.LogInfo($"Combat knife positioned at {pos} (view={ViewManager.Instance.CurrentView}).");
             }
@@ -1333,15 +1333,15 @@ namespace DeckKnifeMod
                         for (int sz = -1; sz <= 1; sz += 2)
                         {
                             Vector3 corner = c + Vector3.Scale(e, new Vector3(sx, sy, sz));
-                            Vector3 world = mToLocal.MultiplyPoint3x4(corner);
+                            Vector3 rootPoint = mToLocal.MultiplyPoint3x4(corner);
                             if (!inited)
                             {
-                                overall = new Bounds(world, Vector3.zero);
+                                overall = new Bounds(rootPoint, Vector3.zero);
                                 inited = true;
                             }
                             else
                             {
-                                overall.Encapsulate(world);
+                                overall.Encapsulate(rootPoint);
                             }
                         }
             }
@@ -1401,9 +1401,9 @@ namespace DeckKnifeMod
 
                 for (int i = 0; i < verts.Length; i++)
                 {
-                    Vector3 wp = localToRoot.MultiplyPoint3x4(verts[i]);
-                    float along = wp[axis];
-                    Vector3 dist = wp - b.center;
+                    Vector3 rootPoint = localToRoot.MultiplyPoint3x4(verts[i]);
+                    float along = rootPoint[axis];
+                    Vector3 dist = rootPoint - b.center;
                     // Zeroing the axis component turns the offset into the distance from the line
                     // through the bounds centre.
                     dist[axis] = 0f;
