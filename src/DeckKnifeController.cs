@@ -1021,9 +1021,9 @@ namespace DeckKnifeMod
                     // rotation in w.
                     Vector4 state = (Vector4)GetCardPosRotMethod.Invoke(array,
                         new object[] { i, cards.Count, rows, perRow });
-                    Tween.LocalPosition(cards[i].transform,
-                        new Vector3(state.x, state.y, state.z), 0.15f, 0f, Tween.EaseOut);
-                    cards[i].SetLocalPosition(new Vector3(state.x, state.y, state.z), 20f, false);
+                    Vector3 layoutPosition = new Vector3(state.x, state.y, state.z);
+                    Tween.LocalPosition(cards[i].transform, layoutPosition, 0.15f, 0f, Tween.EaseOut);
+                    cards[i].SetLocalPosition(layoutPosition, 20f, false);
                     // The rotation is taken from w of the layout result.
                     cards[i].SetLocalRotation(state.w, 12f, false);
                 }
